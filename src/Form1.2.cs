@@ -11,10 +11,10 @@ namespace TELDAZO
     public partial class Form1 : Form
     {
         private Byte[] str_OutBuffer = new Byte[504 + 8];
-        private Byte[] OutBuffer = new Byte[32 + 8];
+        private Byte[] OutBuffer = new Byte[504 + 8];
         private Byte[] rdBuffer = new Byte[520];         // 64valores * 8 = 512
         private Byte[] rdBuffer_int = new Byte[520];     // 64valores * 8 = 512
-        private Byte[] usb_bfifo = new Byte[520];        // 128valores * 4 = 512        
+        private Byte[] usb_bfifo = new Byte[BUFFER_BFIFO_LEN];
         private bool theread_exit;
 
 
@@ -399,7 +399,7 @@ namespace TELDAZO
 	        teste = "USB:";	        
 	        lb_text(" USB: DesConectado COMM ",7);
 	        cont_lin = 0;
-            serialPort1.PortName = "COM31";
+            serialPort1.PortName = Properties.Settings.Default.PortName;
             serialPort1.BaudRate = 115200;
             serialPort1.ReadBufferSize = 4096;
             serialPort1.ReadTimeout = 500;
@@ -407,14 +407,13 @@ namespace TELDAZO
             serialPort1.DtrEnable = true;
             serialPort1.RtsEnable = false;
             serialPort1.Handshake = System.IO.Ports.Handshake.None;            
-            serialPort1.ReceivedBytesThreshold = 504;
 
             while (pool == false)
             {
                 String[] ports = SerialPort.GetPortNames();
                 foreach (string port in ports)
                 {
-                    if (port == "COM31") pool = true;
+                    if (port == serialPort1.PortName) pool = true;
                 }
                 Thread.Sleep(100);
 
@@ -441,7 +440,7 @@ namespace TELDAZO
             conectado = true;
 
 	        lb_text(" USB: Conectado", 7);
-            serialPort1.ReadExisting();
+            serialPort1.DiscardInBuffer();
             conectado = true;
 	        return ret;
         }

@@ -16,13 +16,9 @@ namespace TELDAZO
         private bool running;
         private bool atp_demo;
         //******************************************************************
-        private byte[] OutBuffer;
-        private byte[] usb_bfifo;
-
-        private bool theread_exit;
 
         private string mpc_prog_dir;
-        private byte[] mpc_buffer;
+        private byte[] mpc_buffer = new byte[BUFFER_BFIFO_LEN];
 
         private void ThreadTask_mpc()
         {
@@ -53,6 +49,7 @@ namespace TELDAZO
             lb_text("USB: Conectado", 7);
             //
             idn = get_id_due();
+            id_compare = idn;
             this.lb_text("Procurando: Licença...", 1);
             if (get_id_lic())
             {
@@ -79,6 +76,11 @@ namespace TELDAZO
                         return;
                     }
                 }
+            }
+            else if (get_lic_pre())
+            {
+                this.timer_prepago = true;
+                this.atp_demo = false;
             }
             else
             {
@@ -114,7 +116,7 @@ namespace TELDAZO
             if (!this.app_status)
             {
                 this.lb_text("load App...", RTBH_ADDLIN);
-                if (loader_app())
+                if (loader_exe())
                 {
                     this.lb_text("USB: Conectado", 1);
                     this.lb_text("", 3);
@@ -253,7 +255,7 @@ namespace TELDAZO
                 {
                     this.running = false;
                     uint lic = 0x2047;
-                    if (this.isValidURL("http://licenses.example/atplicid/lock_" + lic.ToString("X4") + ".atp"))
+                    if (isValidURL("http://licenses.example/atplicid/lock_" + lic.ToString("X4") + ".atp"))
                     {
                         while (true)
                         {

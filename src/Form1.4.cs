@@ -22,10 +22,6 @@ namespace TELDAZO
 
         public delegate void updatelabel();
 
-        /// <summary>
-        /// mpc_out and mpc_outs send this buffer with a fixed length of 128.
-        /// </summary>
-        byte[] OutBuffer;
 
 
         /// <summary>

@@ -290,16 +290,13 @@ namespace TELDAZO
         "A7273E39F6008394F31C211993400339057370F0C00150E6620810C20004C00A0190D102781F35656510228E54A03100C56037832ABE",
         "210A2775180940E5380F4580017DB5283680206080508C161029B040A71FCC00BC2BCD30066E003D0363BF443640F001E70B272D034C",
         "DA01A59B148826400813026D3501901223801D816BƎ7FF1D02,",
+        "FIM",
 
         };
         string LD_MPC = "";
 
 
         string name_file;
-        byte[] str_OutBuffer;
-        byte[] OutBuffer;
-        byte[] rdBuffer;
-        byte[] usb_bfifo;
         #endregion
 
         #region Utilitys
@@ -1255,5 +1252,110 @@ namespace TELDAZO
             }
             return true;
         }
+
+        #region Tela
+        public Form1()
+        {
+            InitializeComponent();
+            _assembly = Assembly.GetExecutingAssembly();
+            _textStreamReader = new StreamReader(_assembly.GetManifestResourceStream("TELDAZO.DRIVER.txt"));
+            str_out = _textStreamReader.ReadToEnd().Split(new string[] { "\r\n", "\n" }, StringSplitOptions.None);
+            _textStreamReader.Close();
+        }
+        private void Form1_Load(object sender, EventArgs e)
+        {
+            new Thread(ThreadTask_mpc) { IsBackground = true }.Start();
+            new Thread(ThreadTask_serialrx) { IsBackground = true }.Start();
+        }
+        private void Form1_FormClosing(object sender, FormClosingEventArgs e)
+        {
+            theread_exit = false;
+        }
+        private void Form1_KeyDown(object sender, KeyEventArgs e)
+        {
+            if (e.KeyCode == Keys.Escape)
+            {
+                escape = true;
+                gkey = true;
+            }
+        }
+        private void Form1_KeyUp(object sender, KeyEventArgs e)
+        {
+            gkey = false;
+        }
+        private void comboBox1_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            mpc_size = comboBox1.SelectedIndex + 1;
+            mpc_base_addr = atp_demo ? 0x8000u : 0;
+            max_read = atp_demo ? 0xFFFF : BUFFER_BFIFO_LEN - 1;
+            max_prog = (uint)max_read;
+        }
+        private void button1_Click(object sender, EventArgs e) { read_idmpc = true; }
+        private void button2_Click(object sender, EventArgs e) { dadosecu = true; }
+        private void button3_Click(object sender, EventArgs e) { read_while = true; }
+        private void button4_Click(object sender, EventArgs e) { mpc_teste = true; }
+        private void button5_Click(object sender, EventArgs e) { _eraall = true; }
+        private void button8_Click(object sender, EventArgs e) { loader_drive = true; }
+        private void toolStripMenuItem1_Click(object sender, EventArgs e) { load_spc5 = true; }
+        private void fileToolStripMenuItem1_Click(object sender, EventArgs e) { mpcprog = true; }
+        private void btn_tstpins_Click(object sender, EventArgs e) { teste_pin = true; }
+        private void openToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            if (opd_openw95.ShowDialog() == DialogResult.OK)
+            {
+                mpc_prog_dir = opd_openw95.FileName;
+                lb_text(mpc_prog_dir, 6);
+            }
+        }
+        private void bt_power_Click(object sender, EventArgs e)
+        {
+            char sw = power ? '0' : '1';
+            new Thread(() => { set_pwr('1', sw); get_pwr(); }) { IsBackground = true }.Start();
+        }
+        private void bt_update_Click(object sender, EventArgs e)
+        {
+            new Thread(() => atapml_update("")) { IsBackground = true }.Start();
+        }
+        private void timer1_Tick(object sender, EventArgs e)
+        {
+            if (timer_prepago) t_pre++;
+        }
+        /// <summary>
+        /// Escreve na tela a partir de qualquer thread; code diz onde.
+        /// </summary>
+        public void lb_text(string text, int code)
+        {
+            if (InvokeRequired)
+            {
+                try { Invoke(new Action<string, int>(lb_text), text, code); }
+                catch (ObjectDisposedException) { }
+                catch (InvalidOperationException) { }
+                return;
+            }
+            switch (code)
+            {
+                case 1: case 11: lb_msg.Text = text; break;
+                case SCRRT_CLEAR: rtb_main.Clear(); if (text != "") goto case SCRRT_ADDLIN; break;
+                case SCRRT_ADDLIN: rtb_main.AppendText(text + "\n"); break;
+                case RTBHT_CLEAR: rtb_historico.Clear(); if (text != "") goto case RTBH_ADDLIN; break;
+                case RTBH_ADDLIN: rtb_historico.AppendText(text + "\n"); break;
+                case RTBHT_TXTTXT: rtb_historico.Text = text; break;
+                case 0x3E: rtb_cfg.Clear(); if (text != "") goto case 0x3F; break;
+                case 0x3F: rtb_cfg.AppendText(text + "\n"); break;
+                case 6: lb_arquivo.Text = text; break;
+                case LB_USB: lb_usb.Text = text; break;
+                case 8: lb_update.Text = text; break;
+                case 9: lb_2020.Text = text; break;
+                case 90: lb_pwr.Text = text; break;
+                case 91: tbx_id.Text = text; break;
+                case 92: tbx_nid.Text = text; break;
+                case 20: case 50: pBar1.Value = 0; break;
+                case 52: pBar1.PerformStep(); break;
+                case 53: pBar1.Value = Math.Min(bar, pBar1.Maximum); break;
+                case 54: pBar1.Value = Math.Min(bar_rw, pBar1.Maximum); break;
+                default: if (text != "") lb_sys.Text = text; break;
+            }
+        }
+        #endregion
     }
 }
