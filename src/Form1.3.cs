@@ -168,6 +168,7 @@ namespace TELDAZO
                 //---
                 if (load_spc5)
                 {
+                    this.escape = false;
                     lb_text("ERALL12 ", 3);
                     mpc5_send_drive("ERALL12.atp");
                     this.lb_text("ERALL12 = ok", 3);
@@ -190,6 +191,7 @@ namespace TELDAZO
 
                 if (mpcprog)
                 {
+                    this.escape = false;
                     mpc_pgt();
                     mpcprog = false;
                 }
@@ -464,6 +466,7 @@ namespace TELDAZO
 
                 if (read_idmpc)
                 {
+                    this.escape = false;
                     System.Threading.Thread.Sleep(500);
                     lb_text("Ligando a fonte", 3);
                     Thread.Sleep(1000);
