@@ -228,16 +228,9 @@ namespace TELDAZO
                     throw new System.ArgumentOutOfRangeException("Parameter is out of range.");
                 }                
 
-                if (ret > 0)
+                if (ret >= 504)
                 {
-                    if (ret < 504)
-                    {
-                        serialPort1.ReadExisting();
-                    }
-                    else
-                    {
-                        read_port();
-                    }
+                    read_port();
                 }
                 Thread.Sleep(2);
             }

@@ -713,7 +713,7 @@ namespace TELDAZO
                 }
                 Thread.Sleep(2);
             }
-            if (!this.escape)
+            if (this.escape)
             {
                 return false;
             }
@@ -780,7 +780,7 @@ namespace TELDAZO
                 }
                 Thread.Sleep(2);
             }
-            if (!this.escape)
+            if (this.escape)
             {
                 return false;
             }
@@ -863,7 +863,7 @@ namespace TELDAZO
                 }
                 Thread.Sleep(2);
             }
-            if (!this.escape)
+            if (this.escape)
             {
                 return false;
             }
@@ -980,6 +980,7 @@ namespace TELDAZO
                     {
                         //read
                         ret = 0;
+                        pbbfifo = 0;
                         if (mpc_read_x256((UInt32)addr_read, 1))
                         {
                             for (int i = 0; i < 32; i++)

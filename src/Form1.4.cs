@@ -471,8 +471,9 @@ namespace TELDAZO
 
         /// <summary>
         /// Streams the fixed file pg_ft.quatezo, resolved against the current working directory,
-        /// with the same 52-character packing and final flush as mpc_send_drive. It then waits on
-        /// ret_ok once more and increments pgt, which counts runs since the last mpc_loader_drive.
+        /// with the same 52-character packing and final flush as mpc_send_drive. It then clears
+        /// ret_ok, waits for the board's next one (the end of programming) and increments pgt,
+        /// which counts runs since the last mpc_loader_drive.
         /// </summary>
         private void mpc_pgt()
         {
@@ -549,6 +550,7 @@ namespace TELDAZO
                 return;
             }
 
+            ret_ok = false;
             lb_text("Aguardando programar...", 3);
             while (!ret_ok && !escape)
             {

@@ -854,8 +854,8 @@ namespace TELDAZO
             uint dp;
             ip = pwr_milivolts / 100;
             ip /= 10;
-            dp = pwr_milivolts & 0x3ff;
-            lb_text("Power " + ip.ToString("00") + "." + dp.ToString("000") + " mV", 90);
+            dp = pwr_milivolts % 1000;
+            lb_text("Power " + ip.ToString("00") + "." + dp.ToString("000") + " V", 90);
             if (pwr_milivolts < 12000)
             {
                 lb_text("baixa! " + pwr_milivolts.ToString() + " mV", 90);

@@ -3,11 +3,12 @@
 
 Not the real firmware: a plain stand-in that lets TELDAZO run on a machine with no board. It opens
 a pseudo terminal, links it at a port path (say /dev/ttyACM31) and answers each 504-byte frame with
-one 504-byte frame written in one go, after about a millisecond, as a USB link would. It logs what
-it receives on standard output, one line an event.
+one 504-byte frame, after about a millisecond, in 64-byte packets a millisecond apart, as a
+full-speed USB link would. It logs what it receives on standard output, one line an event.
 
 The ECU: flash loaded from the image file at start (missing bytes read FF) and saved after each
-write or erase; SRAM at 0x40000000 that starts neither 0 nor FF; a JTAG ID; a supply voltage.
+write or erase, where, as in real flash, a write only clears bits (so it needs an erase first);
+SRAM at 0x40000000 that starts neither 0 nor FF; a JTAG ID; a supply voltage.
 
 Frames (byte 0 first):
   before its app runs: 'i' info, 'G' runs the app, anything else is a loader line (plain reply)
@@ -19,6 +20,7 @@ Frames (byte 0 first):
                ...ERASEM...          fills the flash with FF
                ...LINKM...           the driver's link word 0x48415645 at 0x40000000
                ...RESETM...          resets the ECU: SRAM back to its start state
+               ...PROGM...           runs the script's program step: 'R' at once, 'S' when done
   '0','V'    starts a block; '1',' ',0,n and '0',' ',0,n add n words from byte 4; '0',' ',1 ends
              host mode: each answered 'R'
   '0','i'    'R', then 'N' with the JTAG ID in the second word
@@ -97,7 +99,7 @@ def text_command(text):
         addr = rev(text[1:9])
         if WINDOW <= addr < WINDOW + FLASH_SIZE:
             at = addr - WINDOW
-            flash[at:at + len(block)] = block
+            flash[at:at + len(block)] = bytes(x & y for x, y in zip(flash[at:at + len(block)], block))
             save()
             log("write", hex(at), len(block))
         done = True
@@ -112,6 +114,13 @@ def text_command(text):
     if "RESETM" in text:
         sram = bytearray(sram_start)
         log("reset")
+
+
+def send(reply):
+    time.sleep(0.001)
+    for i in range(0, len(reply), 64):
+        os.write(master, reply[i:i + 64])
+        time.sleep(0.001)
 
 
 def answer(f):
@@ -148,6 +157,11 @@ def answer(f):
         text = f[1:].decode("latin-1").split("Z")[0]
         log("cmd", text)
         text_command(text)
+        if "PROGM" in text:
+            send(frame(b"R"))
+            time.sleep(0.5)
+            log("prog done")
+            return frame(b"S")
         return frame(b"R")
     if c == b"2":
         return frame(b"N" + f[1:2], read(f[1]))
@@ -180,10 +194,6 @@ try:
         buf += os.read(master, 4096)
         while len(buf) >= FRAME:
             f, buf = buf[:FRAME], buf[FRAME:]
-            reply = answer(f)
-            if reply:
-                time.sleep(0.001)
-                for i in range(0, len(reply), FRAME):
-                    os.write(master, reply[i:i + FRAME])
+            send(answer(f))
 finally:
     os.remove(a.link)

@@ -78,12 +78,18 @@ namespace TELDAZO.Tests
         [Fact]
         public void OpenAndProgramWritesTheFileIntoTheFlash()
         {
+            b.Choose(0);
+            b.Run("button5", "Digite:", 60);
             byte[] file = Board.Pattern(0x10000, 6);
             string path = Path.Combine(b.Dir, "prog.cod");
             File.WriteAllBytes(path, file);
             b.Open(path);
             b.Run("button4", "Programado com Sucesso", 120);
             Assert.Equal(file, File.ReadAllBytes(b.Image).Take(0x10000));
+
+            // programmed again with other data and no erase: the flash can't take it
+            File.WriteAllBytes(path, Board.Pattern(0x10000, 7));
+            b.Run("button4", "Erro durante a programação", 120);
         }
 
         [Fact]
@@ -121,6 +127,7 @@ namespace TELDAZO.Tests
         {
             int mark = b.Mark;
             b.Run("fileToolStripMenuItem1", "Prog = Sucesso", 30);
+            Assert.Contains("prog done", b.LogSince(mark));
             Assert.StartsWith("PGT = ", b.Text("lb_msg"));
             Assert.Equal(2, b.LogSince(mark).Count(l => l.StartsWith("cmd R02A2M")));
         }
@@ -138,7 +145,7 @@ namespace TELDAZO.Tests
         public void PowerFollowsTheBoardOnThenOff()
         {
             int mark = b.Mark;
-            b.Run("bt_power", "Power 13.", 10, "lb_pwr");
+            Assert.Equal("Power 13.536 V", b.Run("bt_power", "Power 13.", 10, "lb_pwr"));
             b.Run("bt_power", "baixa! 0 mV", 10, "lb_pwr");
             Assert.Equal(new[] { "power on", "power off" }, b.LogSince(mark).Where(l => l.StartsWith("power")));
         }
