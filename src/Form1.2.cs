@@ -435,6 +435,7 @@ namespace TELDAZO
 	        lb_text(" USB: Conectado", 7);
             serialPort1.DiscardInBuffer();
             conectado = true;
+            ret = true;
 	        return ret;
         }
 

@@ -128,7 +128,7 @@ namespace TELDAZO
                     this.lb_text(" Erro App", 2);
                     this.lb_text("", 3);
                     this.lb_text("Re-start App, Pulse USB", 3);
-                    while (Terminar)
+                    while (!Terminar)
                     {
                         Thread.Sleep(1);
                     }
@@ -521,7 +521,7 @@ namespace TELDAZO
                 for (int j = 0; j < 16; j++)
                 {
                     s += usb_bfifo[cont].ToString("X2");
-                    if (usb_bfifo[cont] > 32 && usb_bfifo[cont] < 112)
+                    if (usb_bfifo[cont] > 32 && usb_bfifo[cont] < 127)
                     {
                         ary += Encoding.Default.GetString(new byte[] { usb_bfifo[cont] });
                     }
@@ -533,7 +533,7 @@ namespace TELDAZO
                 }
                 s += ary;
                 this.lb_text(s, 3);
-                s = ""; ary = "";
+                s = ""; ary = " - ";
                 hex_addr+=16;
                 Thread.Sleep(1);
             }
@@ -930,7 +930,7 @@ namespace TELDAZO
             FileStream fs = new FileStream(mpc_prog_dir, FileMode.Open, FileAccess.Read);
             int filelen = (int)fs.Length;
             System.Array.Clear(this.mpc_buffer, 0, BUFFER_BFIFO_LEN);
-            fs.Read(mpc_buffer, x, filelen);
+            fs.Read(mpc_buffer, x, Math.Min(filelen, BUFFER_BFIFO_LEN));
             fs.Close();
             if (filelen == 0)
             {

@@ -89,7 +89,7 @@ namespace TELDAZO
         /// Whenever the next entry would bring the joined length to 52 or more, it sends the string
         /// with a trailing "Z", and the entry that overflowed starts the next chunk. Example:
         /// entries of 20, 20 and 15 characters join to 40, then 40+15=55 sends those 40 characters
-        /// and keeps the 15-character entry.
+        /// and keeps the 15-character entry. At "FIM" what is still joined goes out as the last chunk.
         /// </summary>
         private void mpc_send_drivelist(string[] fdrive)
         {
@@ -106,12 +106,11 @@ namespace TELDAZO
             {
                 ld = fnfdrive[str_addr++];
                 rd = ld;
-                if (rd == "FIM") break;
                 line++;
                 ls = ld.Length;
                 fdc += ls;
 
-                if ((line_str + ls) >= 52)
+                if (rd == "FIM" || (line_str + ls) >= 52)
                 {
                     fd += "Z";
                     // Cleared before the write so that only an acknowledgement arriving after this
@@ -270,7 +269,7 @@ namespace TELDAZO
 
         /// <summary>
         /// File counterpart of mpc5_send_drive_novo: each line is sent on its own with a trailing
-        /// "Z", "TM" and "TTM" lines pause, and a "FIM" line ends the transfer. ltotal2 counts the
+        /// "Z", "TM" and "TTM" lines pause, and a "FIM" line or the end of the file ends the transfer. ltotal2 counts the
         /// lines read, pause lines included. It is shown with the file name once an acknowledgement
         /// takes more than 20 polls.
         /// </summary>
@@ -285,7 +284,7 @@ namespace TELDAZO
             {
                 ld = ler.ReadLine();
                 rd = ld;
-                if (rd == "FIM") break;
+                if (rd == "FIM" || rd == null) break;
                 ltotal2++;
                 if (ld == "TM")
                 {
@@ -421,11 +420,10 @@ namespace TELDAZO
             {
                 ld = fnfdrive[str_addr++];
                 rd = ld;
-                if (rd == "FIM") break;
                 ls = ld.Length;
                 fdc += ls;
 
-                if ((line_str + ls) >= 52)
+                if (rd == "FIM" || (line_str + ls) >= 52)
                 {
                     fd += "Z";
                     ret_ok = false;

@@ -346,6 +346,7 @@ namespace TELDAZO
             catch
             {
                 MessageBox.Show("Error accessing resources!");
+                return;
             }
             LD_MPC = _textStreamReader.ReadToEnd();
             List<string> loader = new List<string>();
@@ -490,7 +491,7 @@ namespace TELDAZO
                     ahi = 0x0F;
                     break;
             }
-            alo = ahi;
+            alo = 0x0;
             uint retx = ahi;
             switch (b)
             {
@@ -901,9 +902,14 @@ namespace TELDAZO
                 ret_simple = false;
 
                 serialPort1.Write(str_OutBuffer, 0, USB_BUFFER);
-                while (ret_simple == false)
+                while (ret_simple == false && escape == false)
                 {
                     Thread.Sleep(1);
+                }
+                if (escape == true)
+                {
+                    sr.Close();
+                    return false;
                 }
                 if ((timeout = timeout + 1) == 101)
                 {
@@ -920,13 +926,13 @@ namespace TELDAZO
             ret_simple = false;
 
             serialPort1.Write(str_OutBuffer, 0, USB_BUFFER);
-            while (ret_simple == false)
+            while (ret_simple == false && escape == false)
             {
                 Thread.Sleep(2);
             }
             s19 = false;
             sr.Close();
-            return true;
+            return escape == false;
         }
         #endregion
         uint get_info_id2()
