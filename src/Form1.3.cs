@@ -419,6 +419,7 @@ namespace TELDAZO
                         case 1: opd_openw95.FileName = @".\Lidos\VW_" + DateTime.Now.ToString("ddMMhhmmss") + ".cod".ToString(); break;
                         case 2: opd_openw95.FileName = @".\Lidos\GM_" + DateTime.Now.ToString("ddMMhhmmss") + ".cod".ToString(); break;
                         case 3: opd_openw95.FileName = @".\Lidos\FT_" + DateTime.Now.ToString("ddMMhhmmss") + ".cod".ToString(); break;
+                        default: this.lb_text(" Falha: Escolha uma ECU", 2); continue;
                     }
 
                     FileStream fs;

@@ -192,6 +192,18 @@ namespace TELDAZO.Tests
         }
 
         [Fact]
+        public void ReadWithoutAnEcuAsksForOneAndLeavesTheOpenFile()
+        {
+            byte[] file = Board.Pattern(0x100, 8);
+            string path = Path.Combine(b.Dir, "open.cod");
+            File.WriteAllBytes(path, file);
+            b.Open(path);
+            b.Choose(-1);
+            b.Run("button3", "Falha: Escolha uma ECU", 10);
+            Assert.Equal(file, File.ReadAllBytes(path));
+        }
+
+        [Fact]
         public void EraseWithoutAnEcuSendsNoEraseAndFails()
         {
             b.Choose(-1);
