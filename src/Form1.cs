@@ -1320,6 +1320,7 @@ namespace TELDAZO
         }
         private void bt_update_Click(object sender, EventArgs e)
         {
+            escape = false;
             new Thread(() => atapml_update("")) { IsBackground = true }.Start();
         }
         private void timer1_Tick(object sender, EventArgs e)

@@ -26,7 +26,7 @@ namespace TELDAZO.Tests
         public readonly string Dir, Image;
         public readonly Form1 Form;
         public readonly string StartMain, StartHistory;
-        readonly Process standIn;
+        public readonly Process StandIn;
         readonly List<string> log = new List<string>();
 
         public Board()
@@ -42,11 +42,11 @@ namespace TELDAZO.Tests
             Image = Path.Combine(Dir, "flash.bin");
             File.WriteAllBytes(Image, Pattern(0x20000, 1));
 
-            standIn = Process.Start(new ProcessStartInfo("python3",
+            StandIn = Process.Start(new ProcessStartInfo("python3",
                 "\"" + root + "/stubs/board.py\" --link " + Port + " --image \"" + Image + "\"")
             { UseShellExecute = false, RedirectStandardOutput = true });
-            standIn.OutputDataReceived += (s, e) => { if (e.Data != null) lock (log) log.Add(e.Data); };
-            standIn.BeginOutputReadLine();
+            StandIn.OutputDataReceived += (s, e) => { if (e.Data != null) lock (log) log.Add(e.Data); };
+            StandIn.BeginOutputReadLine();
             Until(() => LogSince(0).Contains("board on " + Port), 10, () => "stand-in did not start");
 
             var settings = (ApplicationSettingsBase)typeof(Form1).Assembly
@@ -163,8 +163,8 @@ namespace TELDAZO.Tests
         {
             Form.Invoke((Action)Form.Close);
             Thread.Sleep(300);
-            Process.Start("kill", "-TERM " + standIn.Id).WaitForExit();
-            standIn.WaitForExit(5000);
+            Process.Start("kill", "-TERM " + StandIn.Id).WaitForExit();
+            StandIn.WaitForExit(5000);
             File.Delete("ATP_PREPAGO_0.lic");
             Directory.Delete(Dir, true);
         }

@@ -3,8 +3,11 @@
  * stand-in, then the error paths that the code itself answers.
  */
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -37,6 +40,21 @@ namespace TELDAZO.Tests
             var log = b.LogSince(0);
             Assert.Equal(19, log.Count(l => l.StartsWith("loader ")));
             Assert.True(log.IndexOf("app run") > log.FindLastIndex(l => l.StartsWith("loader ")));
+
+            // a board that stops answering during the app load: ESC ends it, and it fails
+            Process.Start("kill", "-STOP " + b.StandIn.Id).WaitForExit();
+            try
+            {
+                var load = Task.Run(() => b.Form.loader_exe());
+                Thread.Sleep(500);
+                b.Key(Keys.Escape);
+                Assert.True(load.Wait(5000) && !load.Result);
+            }
+            finally
+            {
+                Process.Start("kill", "-CONT " + b.StandIn.Id).WaitForExit();
+                Thread.Sleep(300);
+            }
         }
 
         [Fact]
@@ -154,6 +172,7 @@ namespace TELDAZO.Tests
         public void BoardUpdateSendsEveryLineAndClearsTheCount()
         {
             int lines = ((string[])b.Field("boot_loader_rom31")).Length - 1;
+            b.Key(Keys.Escape); // a cancel left from an earlier job
             int mark = b.Mark;
             b.Click("bt_update");
             Board.Until(() => b.LogSince(mark).Count(l => l.StartsWith("update ")) == lines && b.Text("lb_update") == "", 60,
