@@ -89,7 +89,8 @@ namespace TELDAZO
         /// Whenever the next entry would bring the joined length to 52 or more, it sends the string
         /// with a trailing "Z", and the entry that overflowed starts the next chunk. Example:
         /// entries of 20, 20 and 15 characters join to 40, then 40+15=55 sends those 40 characters
-        /// and keeps the 15-character entry. At "FIM" what is still joined goes out as the last chunk.
+        /// and keeps the 15-character entry. At "FIM" what is still joined goes out as the last
+        /// chunk.
         /// </summary>
         private void mpc_send_drivelist(string[] fdrive)
         {
@@ -269,9 +270,9 @@ namespace TELDAZO
 
         /// <summary>
         /// File counterpart of mpc5_send_drive_novo: each line is sent on its own with a trailing
-        /// "Z", "TM" and "TTM" lines pause, and a "FIM" line or the end of the file ends the transfer. ltotal2 counts the
-        /// lines read, pause lines included. It is shown with the file name once an acknowledgement
-        /// takes more than 20 polls.
+        /// "Z", "TM" and "TTM" lines pause, and a "FIM" line or the end of the file ends the
+        /// transfer. ltotal2 counts the lines read, pause lines included. It is shown with the file
+        /// name once an acknowledgement takes more than 20 polls.
         /// </summary>
         private void mpc5_send_drive(string fdrive)
         {
