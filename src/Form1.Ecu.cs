@@ -32,7 +32,7 @@ namespace TELDAZO
             atp_demo = true;
             Thread.Sleep(2000);
             usb_conecta();
-            theread_exit = true;
+            threads_run = true;
             ret_ok = true;
             hex_addr = CODE_SOFT_DEV;
             show_dsp = false;
@@ -41,7 +41,7 @@ namespace TELDAZO
                 Thread.Sleep(2);
             }
             //connectado
-            while (theread_exit && !conectado)
+            while (threads_run && !conectado)
             {
                 Thread.Sleep(1);
             }
@@ -69,7 +69,7 @@ namespace TELDAZO
                         this.lb_text(" Update ??", 3);
                         this.lb_text(" Exit  ??", 3);
                         conectado = false;
-                        while (theread_exit)
+                        while (threads_run)
                         {
                             Thread.Sleep(10);
                         }
@@ -91,7 +91,7 @@ namespace TELDAZO
                 if (!atp_demo)
                 {
                     //
-                    while (theread_exit)
+                    while (threads_run)
                     {
                         if (teste_pin)
                         {
@@ -108,7 +108,7 @@ namespace TELDAZO
                 this.lb_text("", 3);
                 this.lb_text(" Pode funcionar no modo DEMO = 64k ~ BASE = 0x8000", 3);
             }
-            if (!theread_exit)
+            if (!threads_run)
             {
                 return;
             }
@@ -146,7 +146,7 @@ namespace TELDAZO
             this.lb_text(" ler/programar, depois de conectar na ecu...", 3);
             this.running = false;
 
-            while (theread_exit)
+            while (threads_run)
             {
                 if (timer_prepago)
                 {
@@ -231,7 +231,7 @@ namespace TELDAZO
                         Thread.Sleep(1000);
                         continue;
                     }
-                    if (id != ltz7gf_9gv)
+                    if (id != id_link)
                     {
                         this.show_dsp = false;
                         this.escape = false;
@@ -1066,7 +1066,7 @@ namespace TELDAZO
 			}
 			lb_text(mpc_addr_buffer.ToString("X6"), 1);
 			System.Threading.Thread.Sleep(10);
-			int _4x30 = 17;
+			int n_frames = 17;
 			while (!ret)
             {
                 //header 
@@ -1089,7 +1089,7 @@ namespace TELDAZO
                     ret = true;
                     return false;
                 }
-                if (++count == _4x30)
+                if (++count == n_frames)
                 {
                     ret = true;
                 }
@@ -1131,7 +1131,7 @@ namespace TELDAZO
             System.Threading.Thread.Sleep(4);
 
             //--------------------------------
-            new_addr = inverte_nibles(mpc_addr_write);
+            new_addr = inverte_bytes(mpc_addr_write);
             s = "W";
             s += new_addr.ToString("X8");
             s += "000000000030000200F0FFFF0000846000040000MZ";

@@ -6,7 +6,7 @@
  * chunks that each get a trailing "Z". The flags ret_ok and ret_simple are cleared before a write
  * and only read afterwards, so something outside these loops must set them. The same holds for
  * escape, while str_addr and addr_sdrv keep positions in str_out across calls. mpc_set_addr_read
- * and inverte_nibles reverse the byte order of 32-bit addresses.
+ * and inverte_bytes reverse the byte order of 32-bit addresses.
  */
 using System;
 using System.Collections.Generic;
@@ -659,7 +659,7 @@ namespace TELDAZO
         /// <summary>
         /// Reverses the byte order of addr and places it, as eight hex digits, between two fixed
         /// command strings, then waits on ret_ok. Example: 0x12345678 becomes 0x78563412 and is
-        /// written as "78563412", the same result as inverte_nibles(addr).
+        /// written as "78563412", the same result as inverte_bytes(addr).
         /// </summary>
         private bool mpc_set_addr_read(UInt32 addr)
         {
@@ -730,27 +730,27 @@ namespace TELDAZO
         /// mirrored position, and applying it twice returns the input. Example: 0x12345678 gives
         /// 0x78563412.
         /// </summary>
-        UInt32 inverte_nibles(UInt32 mpc_addr_read1)
+        UInt32 inverte_bytes(UInt32 addr)
         {
             UInt32 is_addr, normal_addr;
 
-            is_addr = mpc_addr_read1;
+            is_addr = addr;
             // The top byte needs no mask, because shifting right by 24 already discards the lower
             // three bytes.
             is_addr >>= 24;
             normal_addr = is_addr;
 
-            is_addr = mpc_addr_read1;
+            is_addr = addr;
             is_addr &= 0xff0000;
             is_addr >>= 8;
             normal_addr |= is_addr;
 
-            is_addr = mpc_addr_read1;
+            is_addr = addr;
             is_addr &= 0xff00;
             is_addr <<= 8;
             normal_addr |= is_addr;
 
-            is_addr = mpc_addr_read1;
+            is_addr = addr;
             is_addr &= 0xff;
             is_addr <<= 24;
             normal_addr |= is_addr;

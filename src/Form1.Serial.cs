@@ -15,7 +15,7 @@ namespace TELDAZO
         private Byte[] rdBuffer = new Byte[520];         // 64valores * 8 = 512
         private Byte[] rdBuffer_int = new Byte[520];     // 64valores * 8 = 512
         private Byte[] usb_bfifo = new Byte[BUFFER_BFIFO_LEN];
-        private bool theread_exit;
+        private bool threads_run;
 
 
         //================================================        
@@ -206,7 +206,7 @@ namespace TELDAZO
 	
 	        Thread.Sleep(500);
 	        Pin_Changed = false;
-	        while(theread_exit)
+	        while(threads_run)
 	        {
 		        // verifica se esta conectado
 		        if(Pin_Changed)
@@ -214,7 +214,7 @@ namespace TELDAZO
 			        lb_text("USB: desplugado, ferchar o programa", 3);
 			        lb_text(" USB: DesConectado...", 7);
 			        Pin_Changed = false;
-			        while(theread_exit)
+			        while(threads_run)
 			        Thread.Sleep(2);				        
 			        return;
 		        }

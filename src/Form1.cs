@@ -98,7 +98,7 @@ namespace TELDAZO
         #region atrb
         #region Serial Port
 
-        private uint ltz7gf_9gv = 0x48415645;
+        private uint id_link = 0x48415645;
 
         bool received_serial;
         bool serial_timerout;
@@ -1275,7 +1275,7 @@ namespace TELDAZO
         }
         private void Form1_FormClosing(object sender, FormClosingEventArgs e)
         {
-            theread_exit = false;
+            threads_run = false;
         }
         private void Form1_KeyDown(object sender, KeyEventArgs e)
         {
