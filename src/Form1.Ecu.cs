@@ -221,8 +221,8 @@ namespace TELDAZO
                     //test link
                     id = usb_bfifo[0];
                     id <<= 24;
-                    id |= (uint)((uint)usb_bfifo[1] << 16);
-                    id |= (uint)((uint)usb_bfifo[2] << 8);
+                    id |= (uint)usb_bfifo[1] << 16;
+                    id |= (uint)usb_bfifo[2] << 8;
                     id |= usb_bfifo[3];
                     if (id == uint.MaxValue || id == 0)
                     {
@@ -416,9 +416,9 @@ namespace TELDAZO
                     Thread.Sleep(100);
                     switch (this.mpc_size)
                     {
-                        case 1: opd_openw95.FileName = @".\Lidos\VW_" + DateTime.Now.ToString("ddMMhhmmss") + ".cod".ToString(); break;
-                        case 2: opd_openw95.FileName = @".\Lidos\GM_" + DateTime.Now.ToString("ddMMhhmmss") + ".cod".ToString(); break;
-                        case 3: opd_openw95.FileName = @".\Lidos\FT_" + DateTime.Now.ToString("ddMMhhmmss") + ".cod".ToString(); break;
+                        case 1: opd_openw95.FileName = @".\Lidos\VW_" + DateTime.Now.ToString("ddMMhhmmss") + ".cod"; break;
+                        case 2: opd_openw95.FileName = @".\Lidos\GM_" + DateTime.Now.ToString("ddMMhhmmss") + ".cod"; break;
+                        case 3: opd_openw95.FileName = @".\Lidos\FT_" + DateTime.Now.ToString("ddMMhhmmss") + ".cod"; break;
                         default: this.lb_text(" Falha: Escolha uma ECU", 2); continue;
                     }
 
@@ -441,10 +441,7 @@ namespace TELDAZO
                     {
                         fs = File.Create(opd_openw95.FileName);
                     }
-                    byte[] wbt = new byte[pbbfifo];
-
-                    wbt = usb_bfifo;
-                    fs.Write(wbt, 0, pbbfifo);
+                    fs.Write(usb_bfifo, 0, pbbfifo);
                     fs.Close();
                     this.lb_text(" Guardado em: " + opd_openw95.FileName, 3);
                     this.lb_text(" Time end: " + DateTime.Now.ToString("hh:mm:ss"), 3);
@@ -499,7 +496,7 @@ namespace TELDAZO
             this.lb_text(" Lendo info, Aguarde...", 3);
 
             pbbfifo = 0;
-            hex_addr = (uint)mpc_base_addr;
+            hex_addr = mpc_base_addr;
             this.show_dsp = false; //desabilita visualizar log serial 
             this.escape = false;
             System.Array.Clear(this.usb_bfifo, 0, BUFFER_BFIFO_LEN);
@@ -660,7 +657,7 @@ namespace TELDAZO
             while ((this.count_freme != 34) && !this.escape)
             {
                 OutBuffer[0] = Convert.ToByte('2');
-                OutBuffer[1] = Convert.ToByte(0x78);
+                OutBuffer[1] = 0x78;
                 if (!_Write_PicWinUSB(iHandle, OutBuffer, 0x0F))
                 {
                     lb_text("USB = Erro", 3);
@@ -683,7 +680,7 @@ namespace TELDAZO
                 }
             }
             OutBuffer[0] = Convert.ToByte('2');
-            OutBuffer[1] = Convert.ToByte(0x10);
+            OutBuffer[1] = 0x10;
             if (!_Write_PicWinUSB(iHandle, OutBuffer, 0x0F))
             {
                 lb_text("USB = Erro", 3);
@@ -743,7 +740,7 @@ namespace TELDAZO
             while ((this.count_freme != x256) && !this.escape)
             {
                 OutBuffer[0] = Convert.ToByte('2');
-                OutBuffer[1] = Convert.ToByte(0x40);
+                OutBuffer[1] = 0x40;
                 if (!_Write_PicWinUSB(iHandle, OutBuffer, 0x0F))
                 {
                     lb_text("USB = Erro", 3);
@@ -809,7 +806,7 @@ namespace TELDAZO
             while ((this.count_freme != 546) && !this.escape)
             {
                 OutBuffer[0] = Convert.ToByte('2');
-                OutBuffer[1] = Convert.ToByte(0x0F);
+                OutBuffer[1] = 0x0F;
                 if (!_Write_PicWinUSB(iHandle, OutBuffer, 0x0F))
                 {
                     lb_text("USB = Erro", 3);
@@ -833,7 +830,7 @@ namespace TELDAZO
                 }
             }
             OutBuffer[0] = Convert.ToByte('2');
-            OutBuffer[1] = Convert.ToByte(2);
+            OutBuffer[1] = 2;
             if (!_Write_PicWinUSB(iHandle, OutBuffer, 0x0F))
             {
                 lb_text("USB = Erro", 3);
@@ -982,7 +979,7 @@ namespace TELDAZO
                         //read
                         ret = 0;
                         pbbfifo = 0;
-                        if (mpc_read_x256((UInt32)addr_read, 1))
+                        if (mpc_read_x256(addr_read, 1))
                         {
                             for (int i = 0; i < 32; i++)
                             {
@@ -997,7 +994,7 @@ namespace TELDAZO
                                 max_prog = 1;
                                 if (max_prog == 1)
                                 {
-                                    mpc_addr_write -= (UInt32)(0x30000000 + 8192);
+                                    mpc_addr_write -= 0x30000000 + 8192;
                                     lb_text(" Erro no útimo Bloco 16K : " + mpc_addr_write.ToString("X8"), 3);
                                     lb_text(" PROG Erro =  verificação", 3);
                                     lb_text(" Esta versão não corrige, re-inicie, apague e programe ou", 3);
@@ -1072,8 +1069,8 @@ namespace TELDAZO
                 //header 
                 OutBuffer[0] = Convert.ToByte('1');
                 OutBuffer[1] = Convert.ToByte(' ');
-                OutBuffer[2] = (byte)(0);
-                OutBuffer[3] = (byte)(120);
+                OutBuffer[2] = 0;
+                OutBuffer[3] = 120;
                 addr = 4;
                 for (int i = 0; i < 120; i++)
                 {
@@ -1098,8 +1095,8 @@ namespace TELDAZO
 			//trailer 
 			OutBuffer[0] = Convert.ToByte('0');
             OutBuffer[1] = Convert.ToByte(' ');
-            OutBuffer[2] = (byte)(0);
-            OutBuffer[3] = (byte)(8);
+            OutBuffer[2] = 0;
+            OutBuffer[3] = 8;
             addr = 4;
             for (int i = 0; i < 8; i++)
             {
@@ -1119,7 +1116,7 @@ namespace TELDAZO
             System.Threading.Thread.Sleep(4);
             OutBuffer[0] = Convert.ToByte('0');
             OutBuffer[1] = Convert.ToByte(' ');
-            OutBuffer[2] = (byte)(1);
+            OutBuffer[2] = 1;
             if (!mpc_out_hex())
             {
                 lb_text("Prog : Exit...", 3);

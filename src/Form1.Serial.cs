@@ -66,7 +66,7 @@ namespace TELDAZO
         //================================================        
         public Byte[] str_to_hex(string s, int count)
         {
-            char c = (char)' ';
+            char c = ' ';
             byte b = 0;
             int py_s = 0;
             int py_d = 0;
@@ -387,7 +387,6 @@ namespace TELDAZO
 	        String  teste;
 	        int cont_lin;
 	        bool pool=false;
-	        bool ret = false;
 
 	        teste = "USB:";	        
 	        lb_text(" USB: DesConectado COMM ",7);
@@ -435,8 +434,7 @@ namespace TELDAZO
 	        lb_text(" USB: Conectado", 7);
             serialPort1.DiscardInBuffer();
             conectado = true;
-            ret = true;
-	        return ret;
+	        return true;
         }
 
         //***************************
@@ -530,7 +528,7 @@ namespace TELDAZO
             String str_read = ""; 
             String str_teste = "NMR11A0MPMR0150MW00000000MR11507EA011A0MPMR10500040MTMPMR115011A0MPMR10500040MTMPMR115012A0MW07180000MR31A0MW00000080MR31A0MW00000080MZ";
 
-            char s = (char)' ';
+            char s = ' ';
             if (str_teste[pfra] == 'Z')
             {
                 return "Z";
@@ -538,7 +536,7 @@ namespace TELDAZO
             do
             {
 		        s = str_teste[pfra++];
-                str_read = (str_read + (String)Convert.ToString(s));
+                str_read = (str_read + Convert.ToString(s));
             }
 	        while(s != 'M');
 
@@ -561,7 +559,7 @@ namespace TELDAZO
         private char bytetoasc(byte asc)
         //*******************
         {
-            char ascii_char = (char)' ';
+            char ascii_char = ' ';
 
             switch (asc)
             {

@@ -404,12 +404,12 @@ namespace TELDAZO
             char gfirst = str[count++];
             char gsecond = str[count++];
             b = convert_ah(gfirst, gsecond);
-            OutBuffer[1] = (byte)(b);
+            OutBuffer[1] = b;
 
             gfirst = str[count++];
             gsecond = str[count++];
             b = convert_ah(gfirst, gsecond);
-            OutBuffer[2] = (byte)(b);
+            OutBuffer[2] = b;
 
             OutBuffer[3] = (byte)i;
             OutBuffer[4] = 1;
@@ -420,7 +420,7 @@ namespace TELDAZO
                 gfirst = str[count++];
                 gsecond = str[count++];
                 b = convert_ah(gfirst, gsecond);
-                OutBuffer[j++] = (byte)(b);
+                OutBuffer[j++] = b;
             }
         }
         bool getsys(byte cmd)
@@ -921,7 +921,7 @@ namespace TELDAZO
             }
             lb_text("go Run", 90);
             Thread.Sleep(500);
-            str_OutBuffer[0] = System.Convert.ToByte((char)0x47);
+            str_OutBuffer[0] = System.Convert.ToByte('G');
             ret_ok = true;
             ret_simple = false;
 
@@ -948,7 +948,7 @@ namespace TELDAZO
 
             tbx_id.Text = "";
             lb_text("", 2);
-            OutBuffer[0] = System.Convert.ToByte((char)0x69);
+            OutBuffer[0] = System.Convert.ToByte('i');
             if (_Write_PicWinUSB(iHandle, OutBuffer, 15) == false)
             {
                 lb_text("USB: error", 3);
@@ -1181,7 +1181,7 @@ namespace TELDAZO
             hex_addr = 0;
 
             lb_text("", 2);
-            OutBuffer[0] = System.Convert.ToByte((char)0x69);
+            OutBuffer[0] = System.Convert.ToByte('i');
             if (_Write_PicWinUSB(iHandle, OutBuffer, 15) == false)
             {
                 lb_text("USB: error", 3);
