@@ -26,7 +26,7 @@ namespace TELDAZO
 
             UInt32 idn = 0;
 
-            lb_text("USB: Desconectado", 7);
+            lb_text("USB: Desconectado", LB_USB);
             conectado = false;
             show_dsp = false; //desabilita visualizar log serial 
             atp_demo = true;
@@ -46,7 +46,7 @@ namespace TELDAZO
                 Thread.Sleep(1);
             }
 
-            lb_text("USB: Conectado", 7);
+            lb_text("USB: Conectado", LB_USB);
             //
             idn = get_id_due();
             id_compare = idn;
@@ -119,15 +119,15 @@ namespace TELDAZO
                 if (loader_exe())
                 {
                     this.lb_text("USB: Conectado", 1);
-                    this.lb_text("", 3);
-                    this.lb_text(" Conectado e Pronto", 3);
+                    this.lb_text("", SCRRT_ADDLIN);
+                    this.lb_text(" Conectado e Pronto", SCRRT_ADDLIN);
                     this.lb_text("App... On", RTBH_ADDLIN);
                 }
                 else
                 {
-                    this.lb_text(" Erro App", 2);
-                    this.lb_text("", 3);
-                    this.lb_text("Re-start App, Pulse USB", 3);
+                    this.lb_text(" Erro App", SCRRT_CLEAR);
+                    this.lb_text("", SCRRT_ADDLIN);
+                    this.lb_text("Re-start App, Pulse USB", SCRRT_ADDLIN);
                     while (!Terminar)
                     {
                         Thread.Sleep(1);
@@ -137,13 +137,13 @@ namespace TELDAZO
             else
             {
                 this.lb_text("USB: Conectado", 1);
-                this.lb_text("", 3);
-                this.lb_text(" Conectado e Pronto", 3);
+                this.lb_text("", SCRRT_ADDLIN);
+                this.lb_text(" Conectado e Pronto", SCRRT_ADDLIN);
             }
             this.lb_text("Inicializado e Pronto", 1);
-            this.lb_text("", 3);
-            this.lb_text(" Botão: CONECTAR--> INFO--> Outros", 3);
-            this.lb_text(" ler/programar, depois de conectar na ecu...", 3);
+            this.lb_text("", SCRRT_ADDLIN);
+            this.lb_text(" Botão: CONECTAR--> INFO--> Outros", SCRRT_ADDLIN);
+            this.lb_text(" ler/programar, depois de conectar na ecu...", SCRRT_ADDLIN);
             this.running = false;
 
             while (threads_run)
@@ -153,7 +153,7 @@ namespace TELDAZO
                     if (t_pre > (60 * 7))
                     {
                         //pre-pago...
-                        this.lb_text("Re-inicie", 2);
+                        this.lb_text("Re-inicie", SCRRT_CLEAR);
                     }
                     while (!ret_simple)
                     {
@@ -169,9 +169,9 @@ namespace TELDAZO
                 if (load_spc5)
                 {
                     this.escape = false;
-                    lb_text("ERALL12 ", 3);
+                    lb_text("ERALL12 ", SCRRT_ADDLIN);
                     mpc5_send_drive("ERALL12.atp");
-                    this.lb_text("ERALL12 = ok", 3);
+                    this.lb_text("ERALL12 = ok", SCRRT_ADDLIN);
                     load_spc5 = false;
                 }
 
@@ -226,8 +226,8 @@ namespace TELDAZO
                     id |= usb_bfifo[3];
                     if (id == uint.MaxValue || id == 0)
                     {
-                        lb_text(" Status = " + id.ToString("X8"), 3);
-                        lb_text(" ECU não responde: re-conectando...", 3);
+                        lb_text(" Status = " + id.ToString("X8"), SCRRT_ADDLIN);
+                        lb_text(" ECU não responde: re-conectando...", SCRRT_ADDLIN);
                         Thread.Sleep(1000);
                         continue;
                     }
@@ -236,13 +236,13 @@ namespace TELDAZO
                         this.show_dsp = false;
                         this.escape = false;
 
-                        lb_text("", 3);
-                        lb_text(" PC ----   ----> ECU  sem link...", 3);
-                        lb_text(" Boot CPU32 = ok...", 3);
-                        lb_text(" Montando o link agora aguarde...", 3);
+                        lb_text("", SCRRT_ADDLIN);
+                        lb_text(" PC ----   ----> ECU  sem link...", SCRRT_ADDLIN);
+                        lb_text(" Boot CPU32 = ok...", SCRRT_ADDLIN);
+                        lb_text(" Montando o link agora aguarde...", SCRRT_ADDLIN);
                         mpc_load_drive();
                     }
-                    lb_text("", 2);
+                    lb_text("", SCRRT_CLEAR);
                     show_dsp = true;
                     escape = false;
                     dados_ecu();
@@ -281,15 +281,15 @@ namespace TELDAZO
                     this._eraall = false;
                     this.lb_text("", 1);
                     Thread.Sleep(100);
-                    this.lb_text(" Iniciando o apagamento aguarde...", 2);
-                    this.lb_text("", 3);
+                    this.lb_text(" Iniciando o apagamento aguarde...", SCRRT_CLEAR);
+                    this.lb_text("", SCRRT_ADDLIN);
 
                     switch (this.mpc_size)
                     {
                         case 1: this.mpc5_send_drive("ERALL11.atp"); break;
                         case 2: this.mpc5_send_drive("ERALL21.atp"); break;
                         case 3: this.mpc5_send_drive("ERALL31.atp"); break;
-                        default: this.lb_text(" Size: ????", 3); break;
+                        default: this.lb_text(" Size: ????", SCRRT_ADDLIN); break;
                     }
                     pbbfifo = 0;
                     hex_addr = 0;
@@ -307,7 +307,7 @@ namespace TELDAZO
                     while (!ok_erase_send && !this.escape)
                     {
                         pbbfifo = 0;
-                        OutBuffer[0] = Convert.ToByte('3');
+                        OutBuffer[0] = Convert.ToByte(GET_JSTATUS);
                         OutBuffer[1] = Convert.ToByte('3');
                         OutBuffer[2] = 0xA2;
                         OutBuffer[3] = 0x11;
@@ -326,8 +326,8 @@ namespace TELDAZO
                                 t_erase++;
                             }
                         }
-                        lb_text("", 2);
-                        lb_text(" Apagando... " + _sret, 3);
+                        lb_text("", SCRRT_CLEAR);
+                        lb_text(" Apagando... " + _sret, SCRRT_ADDLIN);
                         if (t_erase == 0)
                         {
                             //aguarda o sinal
@@ -344,9 +344,9 @@ namespace TELDAZO
                     }
                     if (escape)
                     {
-                        this.lb_text(" Falha: não apagou", 2);
-                        this.lb_text("", 3);
-                        this.lb_text(" Solução: desligue Power 10s, liga e re-conecte", 3);
+                        this.lb_text(" Falha: não apagou", SCRRT_CLEAR);
+                        this.lb_text("", SCRRT_ADDLIN);
+                        this.lb_text(" Solução: desligue Power 10s, liga e re-conecte", SCRRT_ADDLIN);
                         continue;
                     }
                     else
@@ -359,10 +359,10 @@ namespace TELDAZO
                             case 2: this.mpc5_send_drive("ERALL22.atp"); break;
                             case 3: this.mpc5_send_drive("ERALL32.atp"); break;
                         }
-                        this.lb_text("", 2);
-                        this.lb_text(" Memoria foi apagada", 3);
-                        this.lb_text("", 3);
-                        this.lb_text(" DADOS ECU: verifique se esta tudo em FF", 3);
+                        this.lb_text("", SCRRT_CLEAR);
+                        this.lb_text(" Memoria foi apagada", SCRRT_ADDLIN);
+                        this.lb_text("", SCRRT_ADDLIN);
+                        this.lb_text(" DADOS ECU: verifique se esta tudo em FF", SCRRT_ADDLIN);
                         this.lb_text("", 1);
                         this.lb_text(" Apagada", 1);
                         this._eraall = false;
@@ -382,8 +382,8 @@ namespace TELDAZO
                     this.escape = false;
                     this.lb_text("", 50);
                     bar_rw = 0;
-                    this.lb_text(" Time init: " + DateTime.Now.ToString("hh:mm:ss"), 2);
-                    this.lb_text("", 3);
+                    this.lb_text(" Time init: " + DateTime.Now.ToString("hh:mm:ss"), SCRRT_CLEAR);
+                    this.lb_text("", SCRRT_ADDLIN);
                     this.lb_text(mpc_addr_read.ToString("X6"), 1);
                     pbbfifo = 0;
                     hex_addr = 0;
@@ -403,7 +403,7 @@ namespace TELDAZO
                     }
                     if (escape)
                     {
-                        this.lb_text("OP: Canselada pelo usuario", 3);
+                        this.lb_text("OP: Canselada pelo usuario", SCRRT_ADDLIN);
                         continue;
                     }
 
@@ -419,7 +419,7 @@ namespace TELDAZO
                         case 1: opd_openw95.FileName = @".\Lidos\VW_" + DateTime.Now.ToString("ddMMhhmmss") + ".cod"; break;
                         case 2: opd_openw95.FileName = @".\Lidos\GM_" + DateTime.Now.ToString("ddMMhhmmss") + ".cod"; break;
                         case 3: opd_openw95.FileName = @".\Lidos\FT_" + DateTime.Now.ToString("ddMMhhmmss") + ".cod"; break;
-                        default: this.lb_text(" Falha: Escolha uma ECU", 2); continue;
+                        default: this.lb_text(" Falha: Escolha uma ECU", SCRRT_CLEAR); continue;
                     }
 
                     FileStream fs;
@@ -428,9 +428,9 @@ namespace TELDAZO
                         if (!atp_demo)
                         {
                             fs = File.Create(opd_openw95.FileName + "_erro_length.cod");
-                            this.lb_text(" Erro: tamanho do arquivo, file length", 3);
-                            this.lb_text(" Solução: Internet Off, Cabo USB 2.0, Ruidos", 3);
-                            this.lb_text("", 3);
+                            this.lb_text(" Erro: tamanho do arquivo, file length", SCRRT_ADDLIN);
+                            this.lb_text(" Solução: Internet Off, Cabo USB 2.0, Ruidos", SCRRT_ADDLIN);
+                            this.lb_text("", SCRRT_ADDLIN);
                         }
                         else
                         {
@@ -443,8 +443,8 @@ namespace TELDAZO
                     }
                     fs.Write(usb_bfifo, 0, pbbfifo);
                     fs.Close();
-                    this.lb_text(" Guardado em: " + opd_openw95.FileName, 3);
-                    this.lb_text(" Time end: " + DateTime.Now.ToString("hh:mm:ss"), 3);
+                    this.lb_text(" Guardado em: " + opd_openw95.FileName, SCRRT_ADDLIN);
+                    this.lb_text(" Time end: " + DateTime.Now.ToString("hh:mm:ss"), SCRRT_ADDLIN);
                     opd_openw95.FileName = "";
                     this.lb_text("LEITURA = OK", 1);
 
@@ -466,7 +466,7 @@ namespace TELDAZO
                 {
                     this.escape = false;
                     System.Threading.Thread.Sleep(500);
-                    lb_text("Ligando a fonte", 3);
+                    lb_text("Ligando a fonte", SCRRT_ADDLIN);
                     Thread.Sleep(1000);
                     read_idmpc = false;
                     this.read_id_mpc();
@@ -481,7 +481,7 @@ namespace TELDAZO
                 Thread.Sleep(2);
                 //*********************************************************
             }
-            lb_text("MPC: THread = close", 3);
+            lb_text("MPC: THread = close", SCRRT_ADDLIN);
         }
 
         public void dados_ecu()
@@ -492,8 +492,8 @@ namespace TELDAZO
             mpc_addr_read = mpc_base_addr;
             this.escape = false;
             this.lb_text("", 50);
-            this.lb_text("", 2);
-            this.lb_text(" Lendo info, Aguarde...", 3);
+            this.lb_text("", SCRRT_CLEAR);
+            this.lb_text(" Lendo info, Aguarde...", SCRRT_ADDLIN);
 
             pbbfifo = 0;
             hex_addr = mpc_base_addr;
@@ -503,15 +503,15 @@ namespace TELDAZO
             mpc_read_16k(mpc_addr_read);
             if (escape)
             {
-                this.lb_text("OP: Canselada pelo usuario", 3);
+                this.lb_text("OP: Canselada pelo usuario", SCRRT_ADDLIN);
                 return;
             }
-            lb_text("Info subiu....", 2);
+            lb_text("Info subiu....", SCRRT_CLEAR);
             lb_text("", 50);
             Thread.Sleep(400);
 
             this.lb_text("Leitura de dados = ok", 1);
-            this.lb_text("", 2);
+            this.lb_text("", SCRRT_CLEAR);
 
             for (int i = 0; i < 256; i++)
             {
@@ -530,13 +530,13 @@ namespace TELDAZO
                     cont++;
                 }
                 s += ary;
-                this.lb_text(s, 3);
+                this.lb_text(s, SCRRT_ADDLIN);
                 s = ""; ary = " - ";
                 hex_addr+=16;
                 Thread.Sleep(1);
             }
-            this.lb_text("", 3);
-            this.lb_text("Digite:  Ctrl + a + c = copiar o texto, e pode salvar no Bloco de notas", 3);
+            this.lb_text("", SCRRT_ADDLIN);
+            this.lb_text("Digite:  Ctrl + a + c = copiar o texto, e pode salvar no Bloco de notas", SCRRT_ADDLIN);
         }
 
         public void read_id_mpc()
@@ -547,11 +547,11 @@ namespace TELDAZO
 
             if (this.mpc_size == 0)
             {
-                this.lb_text(" Falha: Escolha uma ECU", 2);
+                this.lb_text(" Falha: Escolha uma ECU", SCRRT_CLEAR);
                 return;
             }
             //choise ecu
-            this.lb_text("", 2);
+            this.lb_text("", SCRRT_CLEAR);
             this.show_dsp = false;
             this.ret_ok = false;
             this.ret_simple = false;
@@ -566,7 +566,7 @@ namespace TELDAZO
             ret = _Write_PicWinUSB(iHandle, OutBuffer, 0x0F);
             if (!ret)
             {
-                lb_text("USB MPC out.... = Erro", 3);
+                lb_text("USB MPC out.... = Erro", SCRRT_ADDLIN);
                 return;
             }
            
@@ -599,7 +599,7 @@ namespace TELDAZO
             }
 
             //analize
-            lb_text("ID: ret1", 3);
+            lb_text("ID: ret1", SCRRT_ADDLIN);
             device_id += usb_bfifo[2];
             device_id <<= 8;
             device_id += usb_bfifo[3];
@@ -608,7 +608,7 @@ namespace TELDAZO
             device_id <<= 8;
             device_id += usb_bfifo[5];
 
-            lb_text(" ID ret = " + device_id.ToString("X8"), 3);
+            lb_text(" ID ret = " + device_id.ToString("X8"), SCRRT_ADDLIN);
 
             //jtag 16 bits
             device_id = usb_bfifo[4];
@@ -616,21 +616,21 @@ namespace TELDAZO
             device_id += usb_bfifo[5];
             switch (device_id)
             {
-                case 0x1318:
-                case 0x1618:
+                case ID_MPC5534:
+                case ID_MPC5565:
                 case ID_SPC9GV:
                     //ret ok
                     this.lb_text("", 70);
                     this.ler16k = true;
                     break;
                 default:
-                    this.lb_text(" ECU não responde...", 3);
-                    this.lb_text("", 3);
-                    this.lb_text(" Verifique ligações", 3);
-                    this.lb_text(" Verifique fonte ( 13.8V ) minimo", 3);
-                    this.lb_text(" Verifique as tensões de referências, 13.8v, 5v, 3.3v", 3);
-                    this.lb_text(" Pulse a fonte ( DESLIGA + 20segundos + LIGA )", 3);
-                    this.lb_text("  Erro: " + device_id.ToString("X4"), 3);
+                    this.lb_text(" ECU não responde...", SCRRT_ADDLIN);
+                    this.lb_text("", SCRRT_ADDLIN);
+                    this.lb_text(" Verifique ligações", SCRRT_ADDLIN);
+                    this.lb_text(" Verifique fonte ( 13.8V ) minimo", SCRRT_ADDLIN);
+                    this.lb_text(" Verifique as tensões de referências, 13.8v, 5v, 3.3v", SCRRT_ADDLIN);
+                    this.lb_text(" Pulse a fonte ( DESLIGA + 20segundos + LIGA )", SCRRT_ADDLIN);
+                    this.lb_text("  Erro: " + device_id.ToString("X4"), SCRRT_ADDLIN);
                     break;
             }
         }
@@ -656,11 +656,11 @@ namespace TELDAZO
 
             while ((this.count_freme != 34) && !this.escape)
             {
-                OutBuffer[0] = Convert.ToByte('2');
+                OutBuffer[0] = Convert.ToByte(MPCR_DIRETO);
                 OutBuffer[1] = 0x78;
                 if (!_Write_PicWinUSB(iHandle, OutBuffer, 0x0F))
                 {
-                    lb_text("USB = Erro", 3);
+                    lb_text("USB = Erro", SCRRT_ADDLIN);
                     break;
                 }
                 //aguarda o sinal de próximo
@@ -679,11 +679,11 @@ namespace TELDAZO
                     _ret = 0;
                 }
             }
-            OutBuffer[0] = Convert.ToByte('2');
+            OutBuffer[0] = Convert.ToByte(MPCR_DIRETO);
             OutBuffer[1] = 0x10;
             if (!_Write_PicWinUSB(iHandle, OutBuffer, 0x0F))
             {
-                lb_text("USB = Erro", 3);
+                lb_text("USB = Erro", SCRRT_ADDLIN);
                 return false;
             }
             _timeout = 0;
@@ -701,7 +701,7 @@ namespace TELDAZO
             this.ret_ok = false;
             if (!_Write_str_WinUSB(iHandle, "R02A2MW00000000MZ", '0', 1))
             {
-                lb_text("USB = Erro", 3);
+                lb_text("USB = Erro", SCRRT_ADDLIN);
             }
             while (!this.ret_ok && !this.escape)
             {
@@ -739,11 +739,11 @@ namespace TELDAZO
 
             while ((this.count_freme != x256) && !this.escape)
             {
-                OutBuffer[0] = Convert.ToByte('2');
+                OutBuffer[0] = Convert.ToByte(MPCR_DIRETO);
                 OutBuffer[1] = 0x40;
                 if (!_Write_PicWinUSB(iHandle, OutBuffer, 0x0F))
                 {
-                    lb_text("USB = Erro", 3);
+                    lb_text("USB = Erro", SCRRT_ADDLIN);
                     break;
                 }
                 //aguarda o sinal de próximo
@@ -768,7 +768,7 @@ namespace TELDAZO
             this.ret_ok = false;
             if (!_Write_str_WinUSB(iHandle, "R02A2MW00000000MZ", '0', 1))
             {
-                lb_text("USB = Erro", 3);
+                lb_text("USB = Erro", SCRRT_ADDLIN);
             }
             while (!this.ret_ok && !this.escape)
             {
@@ -795,7 +795,7 @@ namespace TELDAZO
             this.lb_text("", 50);
             if (!mpc_set_addr_read(addr))
             {
-                lb_text(" erro set addr", 2);
+                lb_text(" erro set addr", SCRRT_CLEAR);
             }
             Thread.Sleep(10);
             this.show_dsp = false;
@@ -805,11 +805,11 @@ namespace TELDAZO
 
             while ((this.count_freme != 546) && !this.escape)
             {
-                OutBuffer[0] = Convert.ToByte('2');
+                OutBuffer[0] = Convert.ToByte(MPCR_DIRETO);
                 OutBuffer[1] = 0x0F;
                 if (!_Write_PicWinUSB(iHandle, OutBuffer, 0x0F))
                 {
-                    lb_text("USB = Erro", 3);
+                    lb_text("USB = Erro", SCRRT_ADDLIN);
                     break;
                 }
                 //aguarda o sinal de próximo
@@ -829,11 +829,11 @@ namespace TELDAZO
                     lb_text("", 52);
                 }
             }
-            OutBuffer[0] = Convert.ToByte('2');
+            OutBuffer[0] = Convert.ToByte(MPCR_DIRETO);
             OutBuffer[1] = 2;
             if (!_Write_PicWinUSB(iHandle, OutBuffer, 0x0F))
             {
-                lb_text("USB = Erro", 3);
+                lb_text("USB = Erro", SCRRT_ADDLIN);
                 return false;
             }
             _timeout = 0;
@@ -851,7 +851,7 @@ namespace TELDAZO
             this.ret_ok = false;
             if (!_Write_str_WinUSB(iHandle, "R02A2MW00000000MZ", '0', 1))
             {
-                lb_text("USB = Erro", 3);
+                lb_text("USB = Erro", SCRRT_ADDLIN);
             }
             while (!this.ret_ok && !this.escape)
             {
@@ -878,7 +878,7 @@ namespace TELDAZO
             this.ret_simple = false;
             if (!_Write_PicWinUSB(iHandle, OutBuffer, 0x80))
             {
-                lb_text("USB MPC out.... = Erro", 3);
+                lb_text("USB MPC out.... = Erro", SCRRT_ADDLIN);
                 return;
             }
             //wait ending
@@ -908,18 +908,18 @@ namespace TELDAZO
             val = 0xFF000000;
             if (mpc_prog_dir == "")
             {
-                this.lb_text(" Falha: Arquivo vazio !!! ", 2);
-                this.lb_text("", 3);
-                this.lb_text(" Va em ABRIR e carregue um arquivo ", 3);
+                this.lb_text(" Falha: Arquivo vazio !!! ", SCRRT_CLEAR);
+                this.lb_text("", SCRRT_ADDLIN);
+                this.lb_text(" Va em ABRIR e carregue um arquivo ", SCRRT_ADDLIN);
                 this.lb_text("c:\\ ", 6);
                 this.opd_openw95.FileName = "";
                 return;
             }
             if (!File.Exists(mpc_prog_dir))
             {
-                this.lb_text("Falha: Arquivo não Existe!!! ", 2);
-                this.lb_text("", 3);
-                this.lb_text("Va em ABRIR e carregue um arquivo ", 3);
+                this.lb_text("Falha: Arquivo não Existe!!! ", SCRRT_CLEAR);
+                this.lb_text("", SCRRT_ADDLIN);
+                this.lb_text("Va em ABRIR e carregue um arquivo ", SCRRT_ADDLIN);
                 this.lb_text("c:\\ ", 6);
                 this.opd_openw95.FileName = "";
                 return;
@@ -932,7 +932,7 @@ namespace TELDAZO
             fs.Close();
             if (filelen == 0)
             {
-                this.lb_text("Erro: Arquivo vazio !!! ", 3);
+                this.lb_text("Erro: Arquivo vazio !!! ", SCRRT_ADDLIN);
                 return;
             }
             //
@@ -940,14 +940,14 @@ namespace TELDAZO
             this.lb_text("", 9);
             //
 
-            this.lb_text(" Time init: " + DateTime.Now.ToString("hh:mm:ss"), 2);
-            this.lb_text("", 3);
-            this.lb_text("Programando  Aguarde... ", 3);
+            this.lb_text(" Time init: " + DateTime.Now.ToString("hh:mm:ss"), SCRRT_CLEAR);
+            this.lb_text("", SCRRT_ADDLIN);
+            this.lb_text("Programando  Aguarde... ", SCRRT_ADDLIN);
 
             rcode = 0;
             if (!_Write_str_WinUSB(iHandle, "R02A2MW00000000MZ", '0', 1))
             {
-                lb_text("USB = Erro", 3);
+                lb_text("USB = Erro", SCRRT_ADDLIN);
                 return;
             }
             this.ret_ok = false;
@@ -958,7 +958,7 @@ namespace TELDAZO
             }
             if (escape)
             {
-                this.lb_text("OP: Canselada!!!", 3);
+                this.lb_text("OP: Canselada!!!", SCRRT_ADDLIN);
                 return;
             }
             System.Threading.Thread.Sleep(100);
@@ -995,12 +995,12 @@ namespace TELDAZO
                                 if (max_prog == 1)
                                 {
                                     mpc_addr_write -= 0x30000000 + 8192;
-                                    lb_text(" Erro no útimo Bloco 16K : " + mpc_addr_write.ToString("X8"), 3);
-                                    lb_text(" PROG Erro =  verificação", 3);
-                                    lb_text(" Esta versão não corrige, re-inicie, apague e programe ou", 3);
-                                    lb_text(" Suestão: Pulse a fonte, inicie Apague e programe", 3);
-                                    lb_text("", 3);
-                                    lb_text(" Caso estiver dando muitos erros, verificar( FONTE 13.5V, NET e Ligações )", 3);
+                                    lb_text(" Erro no útimo Bloco 16K : " + mpc_addr_write.ToString("X8"), SCRRT_ADDLIN);
+                                    lb_text(" PROG Erro =  verificação", SCRRT_ADDLIN);
+                                    lb_text(" Esta versão não corrige, re-inicie, apague e programe ou", SCRRT_ADDLIN);
+                                    lb_text(" Suestão: Pulse a fonte, inicie Apague e programe", SCRRT_ADDLIN);
+                                    lb_text("", SCRRT_ADDLIN);
+                                    lb_text(" Caso estiver dando muitos erros, verificar( FONTE 13.5V, NET e Ligações )", SCRRT_ADDLIN);
                                     sai = true;
                                     break;
                                 }
@@ -1011,7 +1011,7 @@ namespace TELDAZO
                 else
                 {
                     sai = true;
-                    lb_text("Erro: mpc_Prog", 3);
+                    lb_text("Erro: mpc_Prog", SCRRT_ADDLIN);
                 }
                 //--------------------------------------
                 //last 
@@ -1029,14 +1029,14 @@ namespace TELDAZO
             lb_text("", 50);
             if (max_prog != 0)
             {
-                lb_text("Erro durante a programação", 2);
+                lb_text("Erro durante a programação", SCRRT_CLEAR);
                 lb_text("Erro durante a programação", 1);
                 return;
             }
-            lb_text("", 3);
-            lb_text(" Time end: " + DateTime.Now.ToString("hh:mm:ss"), 3);
-            lb_text("", 3);
-            lb_text("Programado com Sucesso", 3);
+            lb_text("", SCRRT_ADDLIN);
+            lb_text(" Time end: " + DateTime.Now.ToString("hh:mm:ss"), SCRRT_ADDLIN);
+            lb_text("", SCRRT_ADDLIN);
+            lb_text("Programado com Sucesso", SCRRT_ADDLIN);
             lb_text("Programado com Sucesso", 1);
         }
 
@@ -1058,7 +1058,7 @@ namespace TELDAZO
 			OutBuffer[1] = Convert.ToByte('V');
 			if (!mpc_out_hex())
 			{
-				this.lb_text("USB send V = Erro", 3);
+				this.lb_text("USB send V = Erro", SCRRT_ADDLIN);
 				return false;
 			}
 			lb_text(mpc_addr_buffer.ToString("X6"), 1);
@@ -1082,7 +1082,7 @@ namespace TELDAZO
                 this.ret_ok = false;
                 if (!mpc_out_hex())
                 {
-                    this.lb_text("Prog Abortado!!!", 3);
+                    this.lb_text("Prog Abortado!!!", SCRRT_ADDLIN);
                     ret = true;
                     return false;
                 }
@@ -1108,7 +1108,7 @@ namespace TELDAZO
             this.ret_ok = false;
             if (!mpc_out_hex())
             {
-                this.lb_text("Prog Abortado!!!", 3);
+                this.lb_text("Prog Abortado!!!", SCRRT_ADDLIN);
                 ret = true;
                 return false;
             }
@@ -1119,7 +1119,7 @@ namespace TELDAZO
             OutBuffer[2] = 1;
             if (!mpc_out_hex())
             {
-                lb_text("Prog : Exit...", 3);
+                lb_text("Prog : Exit...", SCRRT_ADDLIN);
                 return false;
             }
             //comand MPC
@@ -1136,7 +1136,7 @@ namespace TELDAZO
             this.ret_ok = false;
             if (!_Write_str_WinUSB(iHandle, s, '0', 1))
             {
-                lb_text("USB = Erro", 3);
+                lb_text("USB = Erro", SCRRT_ADDLIN);
                 return false;
             }
             this.ret_ok = false;
@@ -1152,7 +1152,7 @@ namespace TELDAZO
             }
             if (this.escape)
             {
-                this.lb_text("USB = wait addr", 3);
+                this.lb_text("USB = wait addr", SCRRT_ADDLIN);
                 return false;
             }
             //comand MPC
@@ -1164,11 +1164,11 @@ namespace TELDAZO
             while ((k == 0) && !this.escape)
             {
                 pbbfifo = 0;
-                OutBuffer[0] = (Convert.ToByte('3'));
-                OutBuffer[1] = (Convert.ToByte('3'));
-                OutBuffer[2] = (0xA2);
-                OutBuffer[3] = (0x11);
-                OutBuffer[4] = (0x01);
+                OutBuffer[0] = Convert.ToByte(GET_JSTATUS);
+                OutBuffer[1] = Convert.ToByte('3');
+                OutBuffer[2] = 0xA2;
+                OutBuffer[3] = 0x11;
+                OutBuffer[4] = 0x01;
                 jtag_read_status();
                 if (usb_bfifo[0] == 0x09)
                 {
@@ -1183,10 +1183,10 @@ namespace TELDAZO
                     System.Threading.Thread.Sleep(20);
                     if (++y > 20)
                     {
-                        lb_text(" ERRO: ECU não responde...", 2);
-                        this.lb_text("", 3);
-                        this.lb_text(" Salução: Verifique se Apagou memória", 3);
-                        this.lb_text(" Cansel:  click ESC", 3);
+                        lb_text(" ERRO: ECU não responde...", SCRRT_CLEAR);
+                        this.lb_text("", SCRRT_ADDLIN);
+                        this.lb_text(" Salução: Verifique se Apagou memória", SCRRT_ADDLIN);
+                        this.lb_text(" Cansel:  click ESC", SCRRT_ADDLIN);
                     }
                 }
             }
@@ -1208,7 +1208,7 @@ namespace TELDAZO
             escape = false;
             if (!_Write_PicWinUSB(iHandle, OutBuffer, 0x0F))
             {
-                lb_text("USB MPC out.... = Erro", 3);
+                lb_text("USB MPC out.... = Erro", SCRRT_ADDLIN);
                 return false;
             }
             rx = 0;

@@ -37,7 +37,7 @@ namespace TELDAZO
 
             if (!_Write_PicWinUSB(iHandle, OutBuffer, 128))
             {
-                lb_text("USB MPC out.... = Erro", 3);
+                lb_text("USB MPC out.... = Erro", SCRRT_ADDLIN);
                 return false;
             }
 
@@ -66,7 +66,7 @@ namespace TELDAZO
 
             if (!_Write_PicWinUSB(iHandle, OutBuffer, 128))
             {
-                lb_text("USB MPC out.... = Erro", 3);
+                lb_text("USB MPC out.... = Erro", SCRRT_ADDLIN);
                 return false;
             }
 
@@ -119,7 +119,7 @@ namespace TELDAZO
                     ret_ok = false;
                     if (!_Write_str_WinUSB(iHandle, fd, '0', 1))
                     {
-                        lb_text("USB = Erro", 3);
+                        lb_text("USB = Erro", SCRRT_ADDLIN);
                     }
                     cont = 0;
                     while (!ret_ok && !escape)
@@ -131,7 +131,7 @@ namespace TELDAZO
                     // On cancel the unsent chunk is shown and the rest of the list is dropped.
                     if (escape)
                     {
-                        lb_text(fd, 3);
+                        lb_text(fd, SCRRT_ADDLIN);
                         return;
                     }
                     fd = ld;
@@ -173,7 +173,7 @@ namespace TELDAZO
                     ret_ok = false;
                     if (!_Write_str_WinUSB(iHandle, fd, '0', 1))
                     {
-                        lb_text("USB = Erro", 3);
+                        lb_text("USB = Erro", SCRRT_ADDLIN);
                     }
                     cont = 0;
                     while (!ret_ok && !escape)
@@ -182,7 +182,7 @@ namespace TELDAZO
                         Thread.Sleep(2);
                         cont++;
                     }
-                    if (escape) { lb_text(fd, 3); break; }
+                    if (escape) { lb_text(fd, SCRRT_ADDLIN); break; }
                     break;
                 }
                 line++;
@@ -195,7 +195,7 @@ namespace TELDAZO
                     ret_ok = false;
                     if (!_Write_str_WinUSB(iHandle, fd, '0', 1))
                     {
-                        lb_text("USB = Erro", 3);
+                        lb_text("USB = Erro", SCRRT_ADDLIN);
                     }
                     cont = 0;
                     while (!ret_ok && !escape)
@@ -206,7 +206,7 @@ namespace TELDAZO
                     }
                     if (escape) 
                     {
-                        lb_text(fd, 3);
+                        lb_text(fd, SCRRT_ADDLIN);
                         break;
                     }
                     fd = ld;
@@ -251,7 +251,7 @@ namespace TELDAZO
                 ret_ok = false;
                 if (!_Write_str_WinUSB(iHandle, rd, '0', 1))
                 {
-                    lb_text("USB = Erro", 3);
+                    lb_text("USB = Erro", SCRRT_ADDLIN);
                 }
                 Thread.Sleep(1);
                 cont2 = 0;
@@ -302,7 +302,7 @@ namespace TELDAZO
                 ret_ok = false;
                 if (!_Write_str_WinUSB(iHandle, ld, '0', 1))
                 {
-                    lb_text("USB = Erro", 3);
+                    lb_text("USB = Erro", SCRRT_ADDLIN);
                 }
                 Thread.Sleep(10);
                 cont2 = 0;
@@ -370,7 +370,7 @@ namespace TELDAZO
                 ret_ok = false;
                 if (!_Write_str_WinUSB(iHandle, rd, '0', 1))
                 {
-                    lb_text("USB = Erro", 3);
+                    lb_text("USB = Erro", SCRRT_ADDLIN);
                     // Here a failed write ends the whole transfer instead of only reporting and
                     // moving on.
                     return;
@@ -430,7 +430,7 @@ namespace TELDAZO
                     ret_ok = false;
                     if (!_Write_str_WinUSB(iHandle, fd, '0', 1))
                     {
-                        lb_text("USB = Erro", 3);
+                        lb_text("USB = Erro", SCRRT_ADDLIN);
                     }
                     cont = 0;
                     while (!ret_ok && !escape)
@@ -440,7 +440,7 @@ namespace TELDAZO
                     }
                     if (escape)
                     {
-                        lb_text(fd, 3);
+                        lb_text(fd, SCRRT_ADDLIN);
                         break;
                     }
                     fd = ld;
@@ -495,7 +495,7 @@ namespace TELDAZO
                     ret_ok = false;
                     if (!_Write_str_WinUSB(iHandle, fd, '0', 1))
                     {
-                        lb_text("USB = Erro", 3);
+                        lb_text("USB = Erro", SCRRT_ADDLIN);
                     }
                     cont = 0;
                     while (!ret_ok && !escape)
@@ -504,7 +504,7 @@ namespace TELDAZO
                         Thread.Sleep(1);
                         cont++;
                     }
-                    if (escape) { lb_text(fd, 3); break; }
+                    if (escape) { lb_text(fd, SCRRT_ADDLIN); break; }
                     break;
                 }
                 line++; ;
@@ -517,7 +517,7 @@ namespace TELDAZO
                     ret_ok = false;
                     if (!_Write_str_WinUSB(iHandle, fd, '0', 1))
                     {
-                        lb_text("USB = Erro", 3);
+                        lb_text("USB = Erro", SCRRT_ADDLIN);
                     }
                     cont = 0;
                     while (!ret_ok && !escape)
@@ -528,7 +528,7 @@ namespace TELDAZO
                     }
                     if (escape)
                     {
-                        lb_text(fd, 3); break;
+                        lb_text(fd, SCRRT_ADDLIN); break;
                     }
                     fd = ld;
                     line_str = ld.Length;
@@ -545,12 +545,12 @@ namespace TELDAZO
             // The reader is already closed at this point, so an early return here leaves no file
             // open.
             if (escape) {
-                lb_text("Prog = Abortado...", 3);
+                lb_text("Prog = Abortado...", SCRRT_ADDLIN);
                 return;
             }
 
             ret_ok = false;
-            lb_text("Aguardando programar...", 3);
+            lb_text("Aguardando programar...", SCRRT_ADDLIN);
             while (!ret_ok && !escape)
             {
                 lb_text(cont.ToString(), 1);
@@ -559,8 +559,8 @@ namespace TELDAZO
             }
             pgt+= 1;
             lb_text("PGT = " + pgt.ToString(), 1);
-            if (escape) { lb_text("Prog = Abortado...", 3); return; }
-            lb_text("Prog = Sucesso", 3);
+            if (escape) { lb_text("Prog = Abortado...", SCRRT_ADDLIN); return; }
+            lb_text("Prog = Sucesso", SCRRT_ADDLIN);
 
         }
 
@@ -581,7 +581,7 @@ namespace TELDAZO
 
             if (!_Write_str_WinUSB(iHandle, "LMZ", '0', 1))
             {
-                lb_text("USB = Erro", 3);
+                lb_text("USB = Erro", SCRRT_ADDLIN);
             }
 
             Thread.Sleep(100);
@@ -604,7 +604,7 @@ namespace TELDAZO
                     ret_ok = false;
                     if (!_Write_str_WinUSB(iHandle, fd, '0', 1))
                     {
-                        lb_text("USB = Erro", 3);
+                        lb_text("USB = Erro", SCRRT_ADDLIN);
                     }
                     cont = 0;
                      while (!ret_ok && !escape)
@@ -629,7 +629,7 @@ namespace TELDAZO
             ret_ok = false;
             if (!_Write_str_WinUSB(iHandle, fd, '0', 1))
             {
-                lb_text("USB = Erro", 3);
+                lb_text("USB = Erro", SCRRT_ADDLIN);
             }
 
             // cont is not reset before this wait, so the count shown keeps growing from earlier
@@ -644,7 +644,7 @@ namespace TELDAZO
             ret_ok = false;
             if (!_Write_str_WinUSB(iHandle, "HMZ", '0', 1))
             {
-                lb_text("USB = Erro", 3);
+                lb_text("USB = Erro", SCRRT_ADDLIN);
             }
 
             while (!ret_ok && !escape)
@@ -708,7 +708,7 @@ namespace TELDAZO
 
             if (!_Write_str_WinUSB(iHandle, fd, '0', 1))
             {
-                lb_text("USB = Erro", 3);
+                lb_text("USB = Erro", SCRRT_ADDLIN);
                 return false;
             }
             Thread.Sleep(1);
@@ -720,7 +720,7 @@ namespace TELDAZO
             }
             if (escape)
             {
-                lb_text("Boot read = Erro", 3);
+                lb_text("Boot read = Erro", SCRRT_ADDLIN);
                 return false;
             }
             return true;

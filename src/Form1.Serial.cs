@@ -10,8 +10,8 @@ namespace TELDAZO
 {
     public partial class Form1 : Form
     {
-        private Byte[] str_OutBuffer = new Byte[504 + 8];
-        private Byte[] OutBuffer = new Byte[504 + 8];
+        private Byte[] str_OutBuffer = new Byte[USB_BUFFER + 8];
+        private Byte[] OutBuffer = new Byte[USB_BUFFER + 8];
         private Byte[] rdBuffer = new Byte[520];         // 64valores * 8 = 512
         private Byte[] rdBuffer_int = new Byte[520];     // 64valores * 8 = 512
         private Byte[] usb_bfifo = new Byte[BUFFER_BFIFO_LEN];
@@ -25,7 +25,7 @@ namespace TELDAZO
             if (teste_pin)
             {
                 System.Threading.Thread.Sleep(100);
-                OutBuffer[0] = Convert.ToByte('P');
+                OutBuffer[0] = Convert.ToByte(SET_PIO);
                 OutBuffer[1] = 0x5;
 
                 if (pinos == 2) pinos = 3;
@@ -38,7 +38,7 @@ namespace TELDAZO
                 ret_simple = false;
                 if (_Write_PicWinUSB(iHandle, OutBuffer, 15) == false)
                 {
-                    lb_text("USB MPC out.... = Erro", 3);
+                    lb_text("USB MPC out.... = Erro", SCRRT_ADDLIN);
                     lb_text("USB MPC out.... = Erro", 0x3F);
                 }
                 else
@@ -211,8 +211,8 @@ namespace TELDAZO
 		        // verifica se esta conectado
 		        if(Pin_Changed)
 		        {
-			        lb_text("USB: desplugado, ferchar o programa", 3);
-			        lb_text(" USB: DesConectado...", 7);
+			        lb_text("USB: desplugado, ferchar o programa", SCRRT_ADDLIN);
+			        lb_text(" USB: DesConectado...", LB_USB);
 			        Pin_Changed = false;
 			        while(threads_run)
 			        Thread.Sleep(2);				        
@@ -228,7 +228,7 @@ namespace TELDAZO
                     throw new System.ArgumentOutOfRangeException("Parameter is out of range.");
                 }                
 
-                if (ret >= 504)
+                if (ret >= USB_FRAME_SIZE)
                 {
                     read_port();
                 }
@@ -245,7 +245,7 @@ namespace TELDAZO
             ret = false;
             conectado = false;
            
-            lb_text(" USB: Searching... ",7);
+            lb_text(" USB: Searching... ",LB_USB);
             while (ret == false)
             {
                 String[] ports = SerialPort.GetPortNames();
@@ -264,14 +264,14 @@ namespace TELDAZO
             ret_ok = true;
             show_dsp = false;
             hex_addr = 0;
-            lb_text("", 2);     // limpa o buffer
+            lb_text("", SCRRT_CLEAR);     // limpa o buffer
 
             OutBuffer[0] = Convert.ToByte('1');
             OutBuffer[1] = Convert.ToByte('v');
-            ret = _Write_PicWinUSB(iHandle, OutBuffer, 504);
+            ret = _Write_PicWinUSB(iHandle, OutBuffer, USB_BUFFER);
             if (ret == false)
             {
-                lb_text("USB = erroget", 3);
+                lb_text("USB = erroget", SCRRT_ADDLIN);
                 conectado = false;
                 return false;
             }
@@ -279,11 +279,11 @@ namespace TELDAZO
             System.Threading.Thread.Sleep(100);
             while (py_delay > 0 && serialPort1.BytesToRead == 0)
             {
-                lb_text(" USB ok: Searching...mode " + (py_delay).ToString() + " " + serialPort1.BytesToRead, 7);
+                lb_text(" USB ok: Searching...mode " + (py_delay).ToString() + " " + serialPort1.BytesToRead, LB_USB);
                 System.Threading.Thread.Sleep(10);
                 py_delay--;
             }
-            lb_text("", 7);     // limpa o buffer
+            lb_text("", LB_USB);     // limpa o buffer
 
             if (serialPort1.BytesToRead != 0)
             {
@@ -294,8 +294,8 @@ namespace TELDAZO
             else
             {
                 conectado = false;
-                lb_text("USB: mode", 7);
-                lb_text(" function Updating or press reset in board, re start app", 3);
+                lb_text("USB: mode", LB_USB);
+                lb_text(" function Updating or press reset in board, re start app", SCRRT_ADDLIN);
                 serialPort1.Close();
 
                 while (true)
@@ -313,7 +313,7 @@ namespace TELDAZO
             int cont_lin = str.Length;
             int py_buf = 0;
 
-            for (int i = 0; i < 504; i++) str_OutBuffer[py_buf++] = Convert.ToByte(' ');
+            for (int i = 0; i < USB_BUFFER; i++) str_OutBuffer[py_buf++] = Convert.ToByte(' ');
             py_buf = 1;
             for (int i = 0; i < cont_lin; i++) str_OutBuffer[py_buf++] = Convert.ToByte(str[i]);
 
@@ -321,12 +321,12 @@ namespace TELDAZO
 
             if (serialPort1.IsOpen == false)
             {
-                lb_text("USB: Erro", 7);
+                lb_text("USB: Erro", LB_USB);
                 return false;
             }
             else
             {
-                serialPort1.Write(str_OutBuffer, 0, 504);
+                serialPort1.Write(str_OutBuffer, 0, USB_BUFFER);
             }
             return true;
         }
@@ -340,13 +340,13 @@ namespace TELDAZO
 
             if (wbytes == 15)
             {
-                for (int i = 0; i < 504; i++) str_OutBuffer[i] = dBuffer[i];
+                for (int i = 0; i < USB_BUFFER; i++) str_OutBuffer[i] = dBuffer[i];
 
-                serialPort1.Write(str_OutBuffer, 0, 504);
+                serialPort1.Write(str_OutBuffer, 0, USB_BUFFER);
                 return true;
             }
 
-            for (int i = 0; i < 504; i++) str_OutBuffer[i] = Convert.ToByte(' ');
+            for (int i = 0; i < USB_BUFFER; i++) str_OutBuffer[i] = Convert.ToByte(' ');
 
             str_OutBuffer[0] = dBuffer[0];
             str_OutBuffer[1] = dBuffer[1];
@@ -363,7 +363,7 @@ namespace TELDAZO
                 str_OutBuffer[py_s++] = Convert.ToByte(bytetoasc(b));
             }
 
-            serialPort1.Write(str_OutBuffer, 0, 504);
+            serialPort1.Write(str_OutBuffer, 0, USB_BUFFER);
             return true;
         }
 
@@ -373,7 +373,7 @@ namespace TELDAZO
             // se voltar dados, move
             if (received_serial)
             {
-                for (int i = 0; i < 504; i++)
+                for (int i = 0; i < USB_FRAME_SIZE; i++)
                 {
                     rdBuffer[i] = rdBuffer_int[i];
                 }
@@ -389,7 +389,7 @@ namespace TELDAZO
 	        bool pool=false;
 
 	        teste = "USB:";	        
-	        lb_text(" USB: DesConectado COMM ",7);
+	        lb_text(" USB: DesConectado COMM ",LB_USB);
 	        cont_lin = 0;
             serialPort1.PortName = Properties.Settings.Default.PortName;
             serialPort1.BaudRate = 115200;
@@ -413,13 +413,13 @@ namespace TELDAZO
                 if (cont_lin == 16)
                 {
                     teste = "USB:";
-                    lb_text(teste, 7); //acoda a linha
+                    lb_text(teste, LB_USB); //acoda a linha
                     cont_lin = 0;
                 }
                 else
                 {
                     teste = (teste + ".");
-                    lb_text(teste, 7); //acoda a linha
+                    lb_text(teste, LB_USB); //acoda a linha
                 }
             }
             Thread.Sleep(100);
@@ -431,7 +431,7 @@ namespace TELDAZO
             }
             conectado = true;
 
-	        lb_text(" USB: Conectado", 7);
+	        lb_text(" USB: Conectado", LB_USB);
             serialPort1.DiscardInBuffer();
             conectado = true;
 	        return true;
@@ -461,7 +461,7 @@ namespace TELDAZO
             if (conectado == false) 
                 return;
 
-            serialPort1.Read(rdBuffer_int, 0, 504);
+            serialPort1.Read(rdBuffer_int, 0, USB_FRAME_SIZE);
 
             Char c = Convert.ToChar(rdBuffer_int[0]);
 
@@ -469,18 +469,18 @@ namespace TELDAZO
             {
                 case 'R':
                     ret_ok = true;
-                    if (show_dsp) lb_text("RET OK", 3);
+                    if (show_dsp) lb_text("RET OK", SCRRT_ADDLIN);
                     break;
                 case 'S':
                     ret_ok = true;
-                    if (show_dsp) lb_text("RET OK", 3);
+                    if (show_dsp) lb_text("RET OK", SCRRT_ADDLIN);
                     break;
 
                 case 'H':
                     if (show_dsp)
                     {
-                        lb_text("CAN OK", 3);
-                        lb_text(str, 3);
+                        lb_text("CAN OK", SCRRT_ADDLIN);
+                        lb_text(str, SCRRT_ADDLIN);
                     }
                     break;
 
@@ -498,7 +498,7 @@ namespace TELDAZO
                     break;
                 
                 default:
-                    for (x = 0; x < 504; x++)
+                    for (x = 0; x < USB_FRAME_SIZE; x++)
                     {
                         rdBuffer[x] = rdBuffer_int[x];
                     }
@@ -518,7 +518,7 @@ namespace TELDAZO
                 lb_text("USB: Erro", 1);
                 return false;
             }
-            serialPort1.Write(dBuffer, 0, 504);
+            serialPort1.Write(dBuffer, 0, USB_BUFFER);
             return true;
         }
 
@@ -582,7 +582,7 @@ namespace TELDAZO
                 case 0x0D: ascii_char = 'D'; break;
                 case 0x0E: ascii_char = 'E'; break;
                 case 0x0F: ascii_char = 'F'; break;
-                default: lb_text("default__bytetoasc", 3); break;
+                default: lb_text("default__bytetoasc", SCRRT_ADDLIN); break;
             }
             return ascii_char;
         }
@@ -613,7 +613,7 @@ namespace TELDAZO
                 case 'D': hex_val = 0x0D; break;
                 case 'E': hex_val = 0x0E; break;
                 case 'F': hex_val = 0x0F; break;
-                default: lb_text("default__format_asc", 3); break;
+                default: lb_text("default__format_asc", SCRRT_ADDLIN); break;
             }
             return hex_val;
         }

@@ -947,11 +947,11 @@ namespace TELDAZO
             hex_addr = 0;
 
             tbx_id.Text = "";
-            lb_text("", 2);
+            lb_text("", SCRRT_CLEAR);
             OutBuffer[0] = System.Convert.ToByte('i');
             if (_Write_PicWinUSB(iHandle, OutBuffer, 15) == false)
             {
-                lb_text("USB: error", 3);
+                lb_text("USB: error", SCRRT_ADDLIN);
                 return 0;
             }
             ret_simple = false;
@@ -988,12 +988,12 @@ namespace TELDAZO
 
             if (ret == 0xFFFFFFFF)
             {
-                lb_text("ID ERROF ", 3);
+                lb_text("ID ERROF ", SCRRT_ADDLIN);
                 return 0;
             }
             if (ret == 0)
             {
-                lb_text("ID ERRO0 " + ret.ToString("X8"), 3);
+                lb_text("ID ERRO0 " + ret.ToString("X8"), SCRRT_ADDLIN);
                 return 0;
             }
             if (rdBuffer[11] == '1')
@@ -1018,14 +1018,14 @@ namespace TELDAZO
             hex_addr = 0;
 
             lb_text("", 60);
-            lb_text("", 2);
+            lb_text("", SCRRT_CLEAR);
 
             /////prepara
             OutBuffer[0] = System.Convert.ToByte('i');
 
             if (_Write_PicWinUSB(iHandle, OutBuffer, 15) == false)
             {
-                lb_text("USB: error", 3);
+                lb_text("USB: error", SCRRT_ADDLIN);
                 return 0;
             }
             ret_simple = false;
@@ -1066,12 +1066,12 @@ namespace TELDAZO
 
             if (ret == 0xFFFFFFFF)
             {
-                lb_text("ID ERROF ", 3);
+                lb_text("ID ERROF ", SCRRT_ADDLIN);
                 return 0;
             }
             if (ret == 0)
             {
-                lb_text("ID ERRO0 " + ret.ToString("X8"), 3);
+                lb_text("ID ERRO0 " + ret.ToString("X8"), SCRRT_ADDLIN);
                 return 0;
             }
             
@@ -1099,14 +1099,14 @@ namespace TELDAZO
             escape = false;
             hex_addr = 0;
             lb_text("", 60);
-            lb_text("", 2);
+            lb_text("", SCRRT_CLEAR);
 
             /////prepara
             OutBuffer[0] = System.Convert.ToByte('>');
 
             if (_Write_PicWinUSB(iHandle, OutBuffer, 15) == false)
             {
-                lb_text("USB: error", 3);
+                lb_text("USB: error", SCRRT_ADDLIN);
                 return 0;
             }
             ret_simple = false;
@@ -1128,7 +1128,7 @@ namespace TELDAZO
 
             if (_Write_PicWinUSB(iHandle, OutBuffer, 15) == false)
             {
-                lb_text("USB: error", 3);
+                lb_text("USB: error", SCRRT_ADDLIN);
                 return 0;
             }
             ret_simple = false;
@@ -1158,12 +1158,12 @@ namespace TELDAZO
 
             if (ret == 0xFFFFFFFF)
             {
-                lb_text("ID ERROF ", 3);
+                lb_text("ID ERROF ", SCRRT_ADDLIN);
                 return 0;
             }
             if (ret == 0)
             {
-                lb_text("ID ERRO0 " + ret.ToString("X8"), 3);
+                lb_text("ID ERRO0 " + ret.ToString("X8"), SCRRT_ADDLIN);
                 return 0;
             }
             
@@ -1180,11 +1180,11 @@ namespace TELDAZO
             escape = false;
             hex_addr = 0;
 
-            lb_text("", 2);
+            lb_text("", SCRRT_CLEAR);
             OutBuffer[0] = System.Convert.ToByte('i');
             if (_Write_PicWinUSB(iHandle, OutBuffer, 15) == false)
             {
-                lb_text("USB: error", 3);
+                lb_text("USB: error", SCRRT_ADDLIN);
                 return 0;
             }
             ret_simple = false;
@@ -1209,12 +1209,12 @@ namespace TELDAZO
 
             if (ret == 0xFFFFFFFF)
             {
-                lb_text("ID ERROF ", 3);
+                lb_text("ID ERROF ", SCRRT_ADDLIN);
                 return 0;
             }
             if (ret == 0)
             {
-                lb_text("ID ERRO0 " + ret.ToString("X8"), 3);
+                lb_text("ID ERRO0 " + ret.ToString("X8"), SCRRT_ADDLIN);
                 return 0;
             }
             return ret;
@@ -1240,7 +1240,7 @@ namespace TELDAZO
             OutBuffer[2] = System.Convert.ToByte(sw);
             if (_Write_PicWinUSB(iHandle, OutBuffer, 15) == false)
             {
-                lb_text("USB: error", 3);
+                lb_text("USB: error", SCRRT_ADDLIN);
                 return false;
             }
             timeOut = 0;
