@@ -1,5 +1,5 @@
 /*
- * One test a job (J1-J15 of the plan), each through Form1 as Program starts it and the device
+ * One test a job, each through Form1 as Program starts it and the device
  * stand-in, then the error paths that the code itself answers.
  */
 using System;
