@@ -507,7 +507,7 @@ namespace TELDAZO
                     if (escape) { lb_text(fd, SCRRT_ADDLIN); break; }
                     break;
                 }
-                line++; ;
+                line++;
                 ls = ld.Length;
                 fdc += ls;
 
